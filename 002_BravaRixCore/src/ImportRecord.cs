@@ -5,6 +5,6 @@ namespace BravaRix.Core
     /// </summary>
     public abstract record ImportRecord(string SourceId)
     {
-        public abstract ImportRecord WithEcho();
+        public virtual ImportRecord WithEcho() => this with { };
     }
 }
