@@ -59,42 +59,52 @@ public sealed class DbfTable : IDisposable
         // open the file at the same time.
         var share = readOnly ? FileShare.ReadWrite : FileShare.Read;
         var stream = new FileStream(path, FileMode.Open, access, share);
-        using var reader = new BinaryReader(stream, Encoding.ASCII, leaveOpen: true);
-        stream.Position = 0;
-        var version = reader.ReadByte();
-        stream.Position = 4;
-        var recordCount = reader.ReadInt32();
-        var headerLength = reader.ReadInt16();
-        var recordLength = reader.ReadInt16();
-        stream.Position = 32;
-        var fields = new List<DbfField>();
-        // Offset 0 of every record is the deletion flag byte, so the first field starts at 1.
-        var offset = 1;
-        while (true)
+        // The stream is closed again when the header or a row can't be read, so a bad file is not
+        // left open and locked.
+        try
         {
-            // A 0x0D byte in place of a field name ends the 32-byte field descriptors.
-            var first = stream.ReadByte();
-            if (first == 0x0D)
+            using var reader = new BinaryReader(stream, Encoding.ASCII, leaveOpen: true);
+            stream.Position = 0;
+            var version = reader.ReadByte();
+            stream.Position = 4;
+            var recordCount = reader.ReadInt32();
+            var headerLength = reader.ReadInt16();
+            var recordLength = reader.ReadInt16();
+            stream.Position = 32;
+            var fields = new List<DbfField>();
+            // Offset 0 of every record is the deletion flag byte, so the first field starts at 1.
+            var offset = 1;
+            while (true)
             {
-                break;
+                // A 0x0D byte in place of a field name ends the 32-byte field descriptors.
+                var first = stream.ReadByte();
+                if (first == 0x0D)
+                {
+                    break;
+                }
+                var rest = new byte[31];
+                stream.ReadExactly(rest, 0, rest.Length);
+                var full = new byte[11];
+                full[0] = (byte)first;
+                Array.Copy(rest, 0, full, 1, 10);
+                // Names are 11 bytes, padded with NUL or spaces, which are trimmed.
+                var name = Encoding.ASCII.GetString(full).TrimEnd('\0', ' ');
+                var type = (char)rest[10];
+                // Length and decimal count are single bytes, so no field is longer than 255.
+                var len = rest[15];
+                var dec = rest[16];
+                fields.Add(new DbfField { Name = name, Type = type, Length = len, DecimalCount = dec, Offset = offset });
+                offset += len;
             }
-            var rest = new byte[31];
-            stream.ReadExactly(rest, 0, rest.Length);
-            var full = new byte[11];
-            full[0] = (byte)first;
-            Array.Copy(rest, 0, full, 1, 10);
-            // Names are 11 bytes, padded with NUL or spaces, which are trimmed.
-            var name = Encoding.ASCII.GetString(full).TrimEnd('\0', ' ');
-            var type = (char)rest[10];
-            // Length and decimal count are single bytes, so no field is longer than 255.
-            var len = rest[15];
-            var dec = rest[16];
-            fields.Add(new DbfField { Name = name, Type = type, Length = len, DecimalCount = dec, Offset = offset });
-            offset += len;
+            var table = new DbfTable(path, stream, version, headerLength, recordLength, fields) { RecordCount = recordCount };
+            table.ReadRows();
+            return table;
         }
-        var table = new DbfTable(path, stream, version, headerLength, recordLength, fields) { RecordCount = recordCount };
-        table.ReadRows();
-        return table;
+        catch
+        {
+            stream.Dispose();
+            throw;
+        }
     }
 
     public void Dispose() => _stream.Dispose();
@@ -107,8 +117,10 @@ public sealed class DbfTable : IDisposable
 
     public void Update(DbfRow row, IReadOnlyDictionary<string, object?> values)
     {
-        // The change is built on a copy so RawRecord is replaced only after the write to disk.
+        // The change is built on copies so RawRecord and Values are replaced only after the write
+        // to disk.
         var updated = (byte[])row.RawRecord.Clone();
+        var updatedValues = new Dictionary<string, object?>();
         foreach (var pair in values)
         {
             // Field names match exactly here, unlike the case-insensitive Values dictionary; an
@@ -118,13 +130,17 @@ public sealed class DbfTable : IDisposable
             // Values holds the value as passed, not as stored; C text beyond the field length is
             // cut on disk but not here, and a DateTime becomes DateOnly to match what ReadField
             // returns.
-            row.Values[pair.Key] = NormalizeValue(field, pair.Value);
+            updatedValues[pair.Key] = NormalizeValue(field, pair.Value);
         }
 
         _stream.Position = row.FileOffset;
         _stream.Write(updated, 0, updated.Length);
         _stream.Flush();
         row.RawRecord = updated;
+        foreach (var pair in updatedValues)
+        {
+            row.Values[pair.Key] = pair.Value;
+        }
         UpdateHeaderDate();
     }
 
@@ -315,8 +331,12 @@ public sealed class DbfTable : IDisposable
 
     private static string Fit(string value, int length, bool leftAlign)
     {
-        // Too-long numbers are cut from the right, so 12345 in a 3-wide N field is stored as
-        // "123".
+        // Too-long text is cut from the right. A too-long number throws instead, since cutting
+        // 12345 to "123" in a 3-wide N field would store another value.
+        if (!leftAlign && value.Length > length)
+        {
+            throw new InvalidOperationException($"Der Wert {value} passt nicht in ein Zahlenfeld mit {length} Stellen.");
+        }
         var trimmed = value.Length > length ? value[..length] : value;
         return leftAlign ? trimmed.PadRight(length) : trimmed.PadLeft(length);
     }

@@ -37,12 +37,23 @@ public sealed class PeltenixImportService
         var affectedCases = new HashSet<CaseKey>();
 
         // Update mode drops every booking on or after the header's from date before appending the
-        // new ones. Bookings with no date or an earlier date stay.
+        // new ones. Bookings with no date or an earlier date stay. The cases of the dropped bookings
+        // are recalculated too, even when the file holds no records for them.
         if (importFile.Header.Function == HeaderFunction.Update)
         {
             var fromDate = importFile.Header.FromDate!.Value;
-            bookings.MarkDeleted(values =>
-                values["DATUM"] is DateOnly date && date >= fromDate);
+            Func<Dictionary<string, object?>, bool> replaced = values =>
+                values["DATUM"] is DateOnly date && date >= fromDate;
+            foreach (var booking in bookings.FindRows(replaced))
+            {
+                if (ToNullableInt(booking.Values["BERATSTELL"]) is int advisoryOfficeNumber
+                    && TryCreateCaseKey(traeger, advisoryOfficeNumber, ToNullableInt(booking.Values["JAHR"]), ToNullableInt(booking.Values["LFDNR"]), out var key))
+                {
+                    affectedCases.Add(key);
+                }
+            }
+
+            bookings.MarkDeleted(replaced);
         }
 
         // Delete mode clears cases, bookings, clients and short documentation before the records

@@ -63,6 +63,18 @@ public class PeltenixImportServiceTests
     }
 
     [Fact]
+    public void Import_UpdateHeaderWithNoRecordsForACase_RecomputesItFromTheBookingsLeft()
+    {
+        var folder = Stubs.CopyDatabase();
+        Import(Stubs.ExportFile, folder);
+
+        Import(Stubs.WriteExport("KOPF;PELTENIX;5.2;N;U;10.11.2025"), folder);
+
+        var fall = Stubs.Rows(folder, "FALL").Single();
+        Assert.Equal((1.75m, 91.00m, Stubs.Date("03.11.2025")), (fall["GESSTUNDEN"], fall["GESBETRAG"], fall["LETZTBERAT"]));
+    }
+
+    [Fact]
     public void Import_UpdateHeaderWithoutFromDate_ThrowsAndWritesNothing()
     {
         var folder = Stubs.CopyDatabase();
@@ -99,6 +111,8 @@ public class PeltenixImportServiceTests
             table.Append(new Dictionary<string, object?> { ["KLIENTNR"] = 3 });
             table.Update(first, new Dictionary<string, object?> { ["GESCHLECHT"] = "M" });
             table.MarkDeleted(x => Equals(x["KLIENTNR"], 2));
+            // KLIENTNR is three digits wide; cutting 1234 would store 123.
+            Assert.Throws<InvalidOperationException>(() => table.Append(new Dictionary<string, object?> { ["KLIENTNR"] = 1234 }));
         }
 
         var rows = Stubs.Rows(folder, "KLIENT");
