@@ -62,6 +62,8 @@ public sealed class MainForm : Form
     };
     private readonly PeltenixImportService _importService = new();
     private readonly SandboxTestService _sandboxService = new();
+    // The import and test run buttons, disabled while either run works.
+    private Button[] _runButtons = Array.Empty<Button>();
     private bool _isLoadingSettings;
 
     public MainForm()
@@ -362,6 +364,7 @@ public sealed class MainForm : Form
         StyleSecondaryButton(sandboxButton);
         sandboxButton.Click += async (_, _) => await RunImportAsync(true);
 
+        _runButtons = new[] { importButton, sandboxButton };
         layout.Controls.Add(environmentButton, 0, 0);
         layout.Controls.Add(importButton, 1, 0);
         layout.Controls.Add(sandboxButton, 2, 0);
@@ -676,9 +679,15 @@ public sealed class MainForm : Form
                 }
             }
 
-            // Set only after validation and the lock check; the finally block resets it on every
-            // path, including the early returns.
+            // Set only after validation and the lock check; the finally block resets them on every
+            // path, including the early returns. With the buttons disabled no second run starts
+            // against the same folders.
             UseWaitCursor = true;
+            Array.ForEach(_runButtons, x => x.Enabled = false);
+            // The paths are read here on the UI thread, not by the work below.
+            var importFilePath = _importFileTextBox.Text;
+            var databaseFolderPath = _databaseFolderTextBox.Text;
+            var sandboxRootPath = _sandboxRootTextBox.Text;
 
             if (importInSandbox)
             {
@@ -686,9 +695,9 @@ public sealed class MainForm : Form
                 // await, execution resumes on the UI thread, which makes the Log calls that write
                 // to the text box valid.
                 var sandboxRun = await Task.Run(() => _sandboxService.Run(
-                    _importFileTextBox.Text,
-                    _databaseFolderTextBox.Text,
-                    _sandboxRootTextBox.Text));
+                    importFilePath,
+                    databaseFolderPath,
+                    sandboxRootPath));
 
                 Log($"Testlauf erfolgreich: {sandboxRun.SandboxPath}");
                 // Tells the user that a successful test run leaves the live database unchanged.
@@ -698,8 +707,8 @@ public sealed class MainForm : Form
             }
 
             var result = await Task.Run(() => _importService.Import(new ImportRequest(
-                _importFileTextBox.Text,
-                _databaseFolderTextBox.Text)));
+                importFilePath,
+                databaseFolderPath)));
 
             Log("Import in Zielordner erfolgreich.");
             WriteResult(result);
@@ -714,6 +723,7 @@ public sealed class MainForm : Form
         finally
         {
             UseWaitCursor = false;
+            Array.ForEach(_runButtons, x => x.Enabled = true);
         }
     }
 
