@@ -3,8 +3,5 @@ namespace BravaRix.Core
     /// <summary>
     /// Equality checks the runtime type, so records of different derived types never compare equal.
     /// </summary>
-    public abstract record ImportRecord(string SourceId)
-    {
-        public virtual ImportRecord WithEcho() => this with { };
-    }
+    public abstract record ImportRecord(string SourceId);
 }
