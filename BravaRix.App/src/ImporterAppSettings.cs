@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace BravaRix.App;
 
 public sealed record ImporterAppSettings(string ImportFilePath, string DatabaseFolderPath, string TestEnvironmentRootPath)
