@@ -111,8 +111,7 @@ public sealed class MainForm : Form
     {
         try
         {
-            var executablePath = Application.ExecutablePath;
-            var extractedIcon = Icon.ExtractAssociatedIcon(executablePath);
+            var extractedIcon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             if (extractedIcon != null)
             {
                 Icon = extractedIcon;
@@ -508,9 +507,9 @@ public sealed class MainForm : Form
     private ImporterAppSettings CreateDefaultSettings()
     {
         // Four levels up from the output directory; with a base directory of
-        // C:\repo\src\App\bin\Debug\net9.0\ this resolves to C:\repo\src\App\, where the default
-        // export file and folders are expected.
-        var baseDirectory = System.IO.Path.GetFullPath(System.IO.Path.Combine(
+        // <repository>/BravaRix.App/bin/Debug/net48/ this resolves to the repository root, where
+        // the default export file and folders are expected.
+        var baseDirectory = Path.GetFullPath(Path.Combine(
             AppContext.BaseDirectory,
             "..", "..", "..", ".."));
         var importFile = Path.Combine(baseDirectory, "PELTENIX-Export.txt");
