@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace BravaRix.Core;
 
 /// <summary>
@@ -9,23 +11,23 @@ internal static class ParsingHelpers
     /// Never throws; blank or malformed input returns false.
     /// </summary>
     public static bool IsDate(string value) => !string.IsNullOrWhiteSpace(value) &&
-                                               DateOnly.TryParseExact(value.Trim(), "dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _);
+                                               DateOnly.TryParseExact(value.Trim(), "dd.MM.yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
 
     public static DateOnly? ParseDateOrNull(string value) => string.IsNullOrWhiteSpace(value)
         ? null
-        : DateOnly.ParseExact(value.Trim(), "dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture);
+        : DateOnly.ParseExact(value.Trim(), "dd.MM.yyyy", CultureInfo.InvariantCulture);
 
     public static DateOnly ParseDate(string value) => ParseDateOrNull(value) ?? throw new InvalidOperationException("Expected date value.");
 
     public static int? ParseIntOrNull(string value) => string.IsNullOrWhiteSpace(value)
         ? null
-        : int.Parse(value.Trim(), System.Globalization.CultureInfo.InvariantCulture);
+        : int.Parse(value.Trim(), CultureInfo.InvariantCulture);
 
     public static int ParseInt(string value) => ParseIntOrNull(value) ?? throw new InvalidOperationException("Expected integer value.");
 
     public static decimal? ParseDecimalOrNull(string value) => string.IsNullOrWhiteSpace(value)
         ? null
-        : decimal.Parse(value.Trim().Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
+        : decimal.Parse(value.Trim().Replace(',', '.'), CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Blank becomes 0m, unlike ParseInt and ParseDate, which throw; "1,5" parses as 1.5.
