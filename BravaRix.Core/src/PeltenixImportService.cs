@@ -272,7 +272,7 @@ public sealed class PeltenixImportService
         // Missing topic codes become 0. The client count is the number of topics above 0, and any
         // such topic marks the booking as a consultation.
         var clientTopics = record.ClientTopics.Select(x => x ?? 0).ToArray();
-        var clientDone = clientTopics.Count(x => x > 0);
+        var clientCount = clientTopics.Count(x => x > 0);
         // Only the first character of the setting is stored. A blank setting is stored as an empty
         // string.
         var clientSetting = string.IsNullOrWhiteSpace(record.ClientSetting) ? string.Empty : record.ClientSetting[..1];
@@ -289,8 +289,8 @@ public sealed class PeltenixImportService
             ["ZEITVON"] = record.TimeFrom,
             ["ZEITBIS"] = record.TimeTo,
             ["STUNDEN"] = hours,
-            ["KLIENT"] = clientDone,
-            ["BERATUNG"] = clientDone > 0 ? 1 : 0,
+            ["KLIENT"] = clientCount,
+            ["BERATUNG"] = clientCount > 0 ? 1 : 0,
             ["TAETIGKEIT"] = record.ActivityNumber,
             ["JAHR"] = record.CaseYear,
             ["LFDNR"] = record.CaseNumber,
